@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+
+namespace Lordetra.Bridge
+{
+    class ConfigurationFile
+    {
+        public void writer(string data) {
+            writeFile(data, "favorites.js");
+        }
+
+        public static void writeFile(string data, string filename) {
+            string applicationData = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            string configurationDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SytaVex");
+
+            Directory.CreateDirectory(configurationDirectory);
+
+            string filepath = Path.Combine(configurationDirectory, filename);
+            File.WriteAllText(filepath, data);
+        }
+
+        public string reader() {
+            string data = readFile("favorites.js");
+            if (data == "") {
+                data = readFile("drives.js");
+            }
+
+            return data;
+        }
+
+        public static string readFile(string filename) {
+            string applicationData = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            string data = "";
+            string configurationDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SytaVex");
+
+            string filepath = Path.Combine(configurationDirectory, filename);
+            try
+            {
+                data = File.ReadAllText(filepath);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
+            return data;
+        }
+    }
+}

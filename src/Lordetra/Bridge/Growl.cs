@@ -1,0 +1,8 @@
+namespace Lordetra.Bridge
+{
+    class Growl
+    {
+        public void postNotification(string title, string message) {
+        }
+    }
+}

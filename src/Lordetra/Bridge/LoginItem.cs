@@ -1,0 +1,47 @@
+using Microsoft.Win32;
+using System;
+using System.Windows.Forms;
+
+namespace Lordetra.Bridge
+{
+    class LoginItem
+    {
+        public bool willLaunchAtLogon() {
+
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            string value = (string)rk.GetValue("SytaVex");
+            if (value == autoRunString()) {
+                return true;
+            }
+
+            return false;
+        }
+
+        public void setLaunchAtLogon(bool enabled) {
+            RegisterInStartup(enabled);
+        }
+        public bool launchedAtLogon() {
+            string[] arguments = System.Environment.GetCommandLineArgs();
+            if (arguments.Length > 1 && arguments[1] == "/AUTORUN")
+            {
+                return true;
+            }
+            return false;
+        }
+
+        private void RegisterInStartup(bool enabled)
+        {
+            RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            if (enabled) {
+                registryKey.SetValue("SytaVex", autoRunString());
+            }
+            else {
+                registryKey.DeleteValue("SytaVex", false);
+            }
+        }
+
+        private string autoRunString() {
+            return Application.ExecutablePath + " /AUTORUN";
+        }
+    }
+}
