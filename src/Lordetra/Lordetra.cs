@@ -1,6 +1,7 @@
 using MetroFramework.Forms;
 using Newtonsoft.Json;
-using Lordetra.Bridge;
+using Stronglib.Bridge;
+using Bridge = Stronglib.Bridge;
 using System;
 using System.Drawing;
 using System.IO.Pipes;
@@ -105,7 +106,7 @@ namespace Lordetra
             WinSparkle.win_sparkle_init();
 
             string exeLocation = System.Environment.GetCommandLineArgs()[0];
-            string DirPath = exeLocation.Substring(0, exeLocation.LastIndexOf("\\"));
+            string DirPath = System.IO.Path.GetDirectoryName(exeLocation);
             DirPath += "\\ui\\index.html";
             web_view = new WebView(DirPath, browserSettings);
             web_view.Dock = DockStyle.Fill;

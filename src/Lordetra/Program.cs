@@ -1,4 +1,4 @@
-using Lordetra.Bridge;
+using Stronglib.Bridge;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,7 +2,7 @@ using MetroFramework.Forms;
 using System;
 using System.Windows.Forms;
 
-namespace Lordetra
+namespace Stronglib
 {
     public class PromptDialog : MetroForm
     {

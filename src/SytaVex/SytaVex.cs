@@ -101,7 +101,7 @@ namespace SytaVex
 
             WinSparkle.win_sparkle_set_app_details("SytaVex", "SytaVex", "5.4.6");
 
-            var _settings = new Bridge.Settings();
+            _settings = new Bridge.Settings();
             if (appName == "SytaVex")
             {
                 if (_settings.getString("ReleaseChannel")=="beta")
@@ -329,6 +329,13 @@ namespace SytaVex
           
             sytavex_active = false;
 	  
+        }
+
+        public void postNotification(string title, string message) {
+            this.BeginInvoke((MethodInvoker)delegate()
+            {
+                notifyIcon.ShowBalloonTip(SnapDist, title, message, ToolTipIcon.Info);
+            });
         }
 
         void moveToTaskbar()

@@ -1,17 +1,21 @@
 using System;
 using System.IO;
 
-namespace Lordetra.Bridge
+namespace Stronglib.Bridge
 {
-    class ConfigurationFile
+    public class ConfigurationFile
     {
+        public static string supportDirName() {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SytaVex");
+        }
+
         public void writer(string data) {
             writeFile(data, "favorites.js");
         }
 
         public static void writeFile(string data, string filename) {
             string applicationData = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-            string configurationDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SytaVex");
+            string configurationDirectory = supportDirName();
 
             Directory.CreateDirectory(configurationDirectory);
 
@@ -31,7 +35,7 @@ namespace Lordetra.Bridge
         public static string readFile(string filename) {
             string applicationData = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             string data = "";
-            string configurationDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SytaVex");
+            string configurationDirectory = supportDirName();
 
             string filepath = Path.Combine(configurationDirectory, filename);
             try

@@ -2,8 +2,8 @@ using System;
 using System.Text;
 using System.Security.Cryptography;
 
-namespace Lordetra.Bridge {
-    class Keychain {
+namespace Stronglib.Bridge {
+    public class Keychain {
         public string get(string server, string username, string driveType, string port, string encryptedPassword) {
             if (encryptedPassword == null)
             {

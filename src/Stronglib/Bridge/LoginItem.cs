@@ -2,14 +2,23 @@ using Microsoft.Win32;
 using System;
 using System.Windows.Forms;
 
-namespace Lordetra.Bridge
+namespace Stronglib.Bridge
 {
-    class LoginItem
+    public class LoginItem
     {
+        private string _name;
+
+        public LoginItem() : this("SytaVex") {
+        }
+
+        public LoginItem(string name) {
+            _name = name;
+        }
+
         public bool willLaunchAtLogon() {
 
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-            string value = (string)rk.GetValue("SytaVex");
+            string value = (string)rk.GetValue(_name);
             if (value == autoRunString()) {
                 return true;
             }
@@ -33,10 +42,10 @@ namespace Lordetra.Bridge
         {
             RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if (enabled) {
-                registryKey.SetValue("SytaVex", autoRunString());
+                registryKey.SetValue(_name, autoRunString());
             }
             else {
-                registryKey.DeleteValue("SytaVex", false);
+                registryKey.DeleteValue(_name, false);
             }
         }
 

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 
-namespace Lordetra.Bridge
+namespace Stronglib.Bridge
 {
-    class Settings
+    public class Settings
     {
         static Dictionary<string, object> _settings = new Dictionary<string, object>();
         
@@ -40,6 +42,13 @@ namespace Lordetra.Bridge
         {
             _settings[key] = value;
             saveSettings();
+        }
+
+        // The version of the program that asks: SytaVex.exe or Lordetra.exe.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string bundle_version()
+        {
+            return Assembly.GetCallingAssembly().GetName().Version.ToString(3);
         }
 
         public string platform()

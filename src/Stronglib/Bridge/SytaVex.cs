@@ -8,9 +8,9 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 
-namespace Lordetra.Bridge
+namespace Stronglib.Bridge
 {
-    class SytaVex
+    public class SytaVex
     {
         private WebView _webview;
         private Dictionary<Process, string> _processes;
@@ -21,15 +21,22 @@ namespace Lordetra.Bridge
         private string _pythonBinary;
         private PromptDialog _promptDialog;
         private string _privateKeyData;
+        private BridgeForm _form;
+        private Dictionary<string, string> _driveLetters = new Dictionary<string, string>();
 
 
-        public SytaVex(WebView web_view)
+        public SytaVex(WebView web_view) : this(web_view, null)
+        {
+        }
+
+        public SytaVex(WebView web_view, BridgeForm form)
         {
             _webview = web_view;
+            _form = form;
             _privateKeyData = "";
 
             string exeLocation = System.Environment.GetCommandLineArgs()[0];
-            _installDir = exeLocation.Substring(0, exeLocation.LastIndexOf("\\"));
+            _installDir = Path.GetDirectoryName(exeLocation);
 
             _pythonHomePath = _installDir + "\\fs";
             _pythonSitePath = _installDir + "\\fs\\site-win";
@@ -181,6 +188,8 @@ namespace Lordetra.Bridge
             
             _processes.Add(p, driveId);
             _drives.Add(driveId, p);
+            _driveLetters[driveId] = mountPointCheck.Substring(0, 1);
+            if (_form != null) _form.markActive();
 
             var script = "Bravora.sendMessage('" + driveId + "', 'SYTAVEX_CONNECT_PROGRESS:connecting');";
             _webview.EvaluateScript(script);
@@ -213,6 +222,7 @@ namespace Lordetra.Bridge
                 if (_drives.ContainsKey(driveId)) { 
                     _drives.Remove(driveId);
                 }
+                if (_drives.Count == 0 && _form != null) _form.markInactive();
             }
         }
 
@@ -223,6 +233,7 @@ namespace Lordetra.Bridge
         }
 
         public void revealConnectedDrive(string id) {
+            if (_driveLetters.ContainsKey(id)) revealDrive(_driveLetters[id]);
         }
 
         public void revealDrive(string driveLetter) {
@@ -247,6 +258,7 @@ namespace Lordetra.Bridge
                 process.Kill();
                 _processes.Remove(process);
                 _drives.Remove(id);
+                if (_drives.Count == 0 && _form != null) _form.markInactive();
             }
         }
 
@@ -258,7 +270,7 @@ namespace Lordetra.Bridge
         }
 
         public void passwordPrompt(string id, string message) {
-            _promptDialog.Invoke(new MethodInvoker(delegate {
+            _webview.Invoke(new MethodInvoker(delegate {
                 _promptDialog.message.Text = message;
                 _promptDialog.input.UseSystemPasswordChar = true;
                 
@@ -277,7 +289,7 @@ namespace Lordetra.Bridge
 
         public void inputPrompt(string id, string message)
         {
-            _promptDialog.Invoke(new MethodInvoker(delegate {
+            _webview.Invoke(new MethodInvoker(delegate {
                 _promptDialog.message.Text = message;
                 _promptDialog.input.UseSystemPasswordChar = false;
                 
@@ -304,7 +316,7 @@ namespace Lordetra.Bridge
         }
 
         public void keyPrompt(string id, string message) {
-            _promptDialog.Invoke(new MethodInvoker(delegate {
+            _webview.Invoke(new MethodInvoker(delegate {
 
                 OpenFileDialog file = new OpenFileDialog();
 

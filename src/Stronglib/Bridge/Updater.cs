@@ -1,11 +1,14 @@
-using MetroFramework;
-using MetroFramework.Controls;
-using MetroFramework.Drawing;
-
-namespace Lordetra.Bridge
+namespace Stronglib.Bridge
 {
-    class Updater
+    public class Updater
     {
+        public Updater() {
+        }
+
+        // The form sets the appcast of appName before win_sparkle_init.
+        public Updater(string appName) {
+        }
+
         public void checkForUpdates()
         {
             WinSparkle.win_sparkle_check_update_with_ui();

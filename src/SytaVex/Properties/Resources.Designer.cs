@@ -1,0 +1,32 @@
+namespace SytaVex.Properties {
+    
+    
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    resourceMan = new global::System.Resources.ResourceManager("SytaVex.Properties.Resources", typeof(Resources).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+        
+        internal static System.Drawing.Icon ed5 {
+            get {
+                return ((System.Drawing.Icon)(ResourceManager.GetObject("ed5")));
+            }
+        }
+        
+        internal static System.Drawing.Icon ed5_on {
+            get {
+                return ((System.Drawing.Icon)(ResourceManager.GetObject("ed5_on")));
+            }
+        }
+    }
+}
