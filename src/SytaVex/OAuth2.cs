@@ -72,7 +72,7 @@ namespace SytaVex
             String token_uri = "https://www.box.com/api/oauth2/token";
             String client_id = "BOX_CLIENT_ID";
             String client_secret = "BOX_CLIENT_SECRET";
-            String redirect_uri = "";
+            String redirect_uri = "https%3A%2F%2Fwww.mountapp.example%2Foauth";
 
             //Builds static part of request uri
             auth_uri += "?redirect_uri=https%3A%2F%2Fwww.mountapp.example%2Foauth&";
@@ -195,18 +195,21 @@ namespace SytaVex
         /// <summary>
         /// Keeps the window's bottom edge fixed while resizing. Top is moved first because it uses
         /// the old Height: with Top 100, Height 500 and a new height of 300, Top becomes 300 and
-        /// the bottom stays at 600. The change is marshalled onto the UI thread and runs only when
-        /// called from another thread.
+        /// the bottom stays at 600. The change is marshalled onto the UI thread when called from
+        /// another thread.
         /// </summary>
         public void modifyUIHeight(int height)
         {
             // The cast throws if the view is hosted on a form that is not SytaVex.
             SytaVex exdform = (SytaVex)parentWebView.FindForm();
-            if (exdform.InvokeRequired)
-                exdform.Invoke((MethodInvoker)delegate {
+            MethodInvoker resize = delegate {
                     exdform.Top = exdform.Top + exdform.Height - height;
                     exdform.Height = height;
-                });
+                };
+            if (exdform.InvokeRequired)
+                exdform.Invoke(resize);
+            else
+                resize();
         }
 
         /// <summary>

@@ -334,7 +334,9 @@ namespace SytaVex
         public void postNotification(string title, string message) {
             this.BeginInvoke((MethodInvoker)delegate()
             {
-                notifyIcon.ShowBalloonTip(SnapDist, title, message, ToolTipIcon.Info);
+                notifyIcon.BalloonTipTitle = title;
+                notifyIcon.BalloonTipText = message;
+                notifyIcon.ShowBalloonTip(SnapDist);
             });
         }
 

@@ -13,7 +13,7 @@ int AttachConsole(int processId) { return 1; }
 int FreeConsole(void) { return 1; }
 
 static char company[256], app[256], version[256], appcast[1024], state[2048];
-static int automatic = -1, initialized;
+static int automatic = -1, initialized, checks;
 
 static void narrow(const uint16_t *wide, char *out, size_t size)
 {
@@ -37,13 +37,14 @@ void win_sparkle_init(void) { initialized = 1; }
 /* What it was given, as one line; the tests read it. */
 const char *win_sparkle_stub_state(void)
 {
-    snprintf(state, sizeof state, "app=%s version=%s appcast=%s automatic=%d initialized=%d",
-             app, version, appcast, automatic, initialized);
+    snprintf(state, sizeof state, "app=%s version=%s appcast=%s automatic=%d initialized=%d checks=%d",
+             app, version, appcast, automatic, initialized, checks);
     return state;
 }
 
 void win_sparkle_check_update_with_ui(void)
 {
+    checks++;
     printf("WinSparkle: checking for updates of %s\n", win_sparkle_stub_state());
     fflush(stdout);
 }
