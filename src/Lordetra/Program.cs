@@ -52,7 +52,9 @@ namespace Lordetra
                     List<string> args = new List<string>();
                     while (pipeServer.IsConnected)
                     {
-                        args.Add(sr.ReadLine());
+                        string line = sr.ReadLine();
+                        args.Add(line);
+                        if (line == null) break; // the end of what the second start wrote
                     }
                     ThreadPool.QueueUserWorkItem(
                         CallOnArgumentsReceived,

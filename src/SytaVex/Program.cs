@@ -74,7 +74,9 @@ namespace SytaVex
 						List<string> list = new List<string>();
 						while (namedPipeServerStream.IsConnected)
 						{
-							list.Add(streamReader.ReadLine());
+							string line = streamReader.ReadLine();
+							list.Add(line);
+							if (line == null) break; // the end of what the second start wrote
 						}
 						ThreadPool.QueueUserWorkItem(new WaitCallback(Program.CallOnArgumentsReceived), list.ToArray());
 					}
