@@ -109,6 +109,7 @@ namespace Tests
             thread.Start();
             ready.WaitOne();
             if (error != null) throw new Exception("the form did not start", error);
+            WaitFor(() => form.IsHandleCreated, "the window handle");
             return form;
         }
 

@@ -45,7 +45,9 @@ namespace Tests
             string seen = null;
             var server = new Thread(() =>
             {
-                var context = listener.GetContext();
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (HttpListenerException) { return; } // no exchange after an error
                 seen = context.Request.Url.PathAndQuery + " " + new StreamReader(context.Request.InputStream).ReadToEnd();
                 var answer = System.Text.Encoding.UTF8.GetBytes("{\"access_token\":\"T1\"}");
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
