@@ -39,7 +39,7 @@ namespace Tests
                 bool ended = p.WaitForExit(60000);
                 if (!ended) p.Kill();
                 Assert.True(ended && (p.ExitCode == 0) != quits, "exit " + (ended ? p.ExitCode.ToString() : "none") + "\n" + output.Result + error.Result);
-                return output.Result;
+                return output.Result + error.Result;
             }
         }
 

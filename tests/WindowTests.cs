@@ -75,7 +75,8 @@ namespace Tests
                 Ui.On(app, () => Ui.Get<NotifyIcon>(app, "notifyIcon").ContextMenu.MenuItems[0].PerformClick());
                 System.Threading.Thread.Sleep(5000);
             }, quits: true);
-            Assert.NotNull(output);
+            int id = int.Parse(System.Text.RegularExpressions.Regex.Match(output, "driver ([0-9]+)").Groups[1].Value);
+            Ui.WaitFor(() => { try { return Process.GetProcessById(id).HasExited; } catch (ArgumentException) { return true; } }, "the driver to end");
         }
 
         [Fact]
