@@ -32,14 +32,18 @@ namespace Tests
                 return null;
             }
             var test = new StackFrame(1).GetMethod();
-            using (var p = Mono(new Uri(typeof(Child).Assembly.CodeBase).LocalPath, test.DeclaringType.FullName + " " + test.Name))
+            for (int attempt = 1; ; attempt++)
             {
-                var output = p.StandardOutput.ReadToEndAsync();
-                var error = p.StandardError.ReadToEndAsync();
-                bool ended = p.WaitForExit(60000);
-                if (!ended) p.Kill();
-                Assert.True(ended && (p.ExitCode == 0) != quits, "exit " + (ended ? p.ExitCode.ToString() : "none") + "\n" + output.Result + error.Result);
-                return output.Result + error.Result;
+                using (var p = Mono(new Uri(typeof(Child).Assembly.CodeBase).LocalPath, test.DeclaringType.FullName + " " + test.Name))
+                {
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    var error = p.StandardError.ReadToEndAsync();
+                    bool ended = p.WaitForExit(60000);
+                    if (!ended) p.Kill();
+                    if (error.Result.Contains("Could not open display") && attempt < 3) continue; // Xvfb was busy
+                    Assert.True(ended && (p.ExitCode == 0) != quits, "exit " + (ended ? p.ExitCode.ToString() : "none") + "\n" + output.Result + error.Result);
+                    return output.Result + error.Result;
+                }
             }
         }
 

@@ -44,7 +44,7 @@ namespace Tests
             Assert.False(settings.getBool("showHelpBalloon"));
             Rectangle bounds = Rectangle.Empty;
             Ui.On(app, () => { bounds = app.DesktopBounds; app.Close(); });
-            Assert.False(app.Visible);
+            Ui.WaitFor(() => !app.Visible, "the window to hide");
             Assert.False(app.IsDisposed);
             Assert.True(settings.getBool("showHelpBalloon"));
             Assert.Equal(bounds.Location, JsonConvert.DeserializeObject<Point>(settings.getString("location")));
@@ -87,11 +87,10 @@ namespace Tests
             settings.setString(JsonConvert.SerializeObject(new Size(700, 400)), "size");
             settings.setString("Normal", "windowState");
             var app = Ui.Start(() => new global::Lordetra.Lordetra(), runForm: true);
-            Ui.WaitFor(() => app.Visible, "the window");
-            Ui.On(app, () => Assert.Equal(new Rectangle(40, 30, 700, 400), app.DesktopBounds));
+            Ui.WaitFor(() => app.DesktopBounds == new Rectangle(40, 30, 700, 400), "the saved bounds");
 
             Ui.On(app, () => { app.DesktopBounds = new Rectangle(60, 50, 800, 500); app.Close(); });
-            Assert.False(app.Visible);
+            Ui.WaitFor(() => !app.Visible, "the window to hide");
             Assert.True(settings.getBool("showHelpBalloon"));
             Assert.Equal(new Point(60, 50), JsonConvert.DeserializeObject<Point>(settings.getString("location")));
             Assert.Equal(new Size(800, 500), JsonConvert.DeserializeObject<Size>(settings.getString("size")));
