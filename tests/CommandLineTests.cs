@@ -38,6 +38,7 @@ namespace Tests
             }
             Assert.Contains("App.ConnectDrive(\"Home\");", FirstLines("connect Home", "App.ConnectDrive"));
             Assert.Contains("App.EjectDrive(\"Home\");", FirstLines("eject Home", "App.EjectDrive"));
+            Assert.DoesNotContain("# Connect drive by name", FirstLines("properties report.txt", "Index Path"));
         }
 
         // What a second start writes: the exe, its words, then the pipe closes.
@@ -50,15 +51,16 @@ namespace Tests
         [Fact]
         public void S6_lines_on_the_pipe_reach_the_running_program() => Child.Run(() =>
         {
-            var app = StartTests.StartSytaVex();
             ThreadPool.QueueUserWorkItem(state => Ui.Call(typeof(Program), "ListenForArguments", state));
-
-            SecondStart(Program.PassArgumentsToFirstInstance, "connect", "Home");
+            SecondStart(Program.PassArgumentsToFirstInstance, "connect", "Home"); // while the first is still starting
+            var app = StartTests.StartSytaVex();
             Ui.WaitFor(() => Ui.Shows("App.ConnectDrive(\"Home\");"), "connect");
             SecondStart(Program.PassArgumentsToFirstInstance, "eject", "Home");
             Ui.WaitFor(() => Ui.Shows("App.EjectDrive(\"Home\");"), "eject");
             SecondStart(Program.PassArgumentsToFirstInstance, "list");
             Ui.WaitFor(() => Ui.Shows("List sessions"), "list");
+            Ui.On(app, () => app.ListDrives(null));
+            Ui.WaitFor(() => Ui.Shows("App.ListDrives(\"\");"), "the list");
 
             string file = Path.Combine(Ui.Support, "report.txt");
             File.WriteAllText(file, "12345");
@@ -82,9 +84,10 @@ namespace Tests
         public void L2_a_bare_second_start_shows_the_first() => Child.Run(() =>
         {
             var program = typeof(global::Lordetra.Lordetra).Assembly.GetType("Lordetra.Program");
+            ThreadPool.QueueUserWorkItem(state => Ui.Call(program, "ListenForArguments", state));
+            Ui.WaitFor(() => (bool)Ui.Call(program, "PassArgumentsToFirstInstance", new object[] { new string[0] }), "the pipe"); // while the first is still starting
             var app = Ui.Start(() => new global::Lordetra.Lordetra(), runForm: true);
             program.GetField("app", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, app);
-            ThreadPool.QueueUserWorkItem(state => Ui.Call(program, "ListenForArguments", state));
             Ui.WaitFor(() => app.Visible, "the window");
             Ui.On(app, app.Hide);
             Assert.False(app.Visible);

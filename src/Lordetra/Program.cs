@@ -66,7 +66,7 @@ namespace Lordetra
             }
             finally
             {
-                ListenForArguments(null);
+                ThreadPool.QueueUserWorkItem(ListenForArguments);
             }
         }
 
@@ -93,6 +93,7 @@ namespace Lordetra
         {
             string[] arguments = (string[])state;
             
+            while (app == null || !app.IsHandleCreated) Thread.Sleep(100); // the first start is still making its window
             app.Invoke(new MethodInvoker(delegate {
                     app.Show();
                     app.Activate();

@@ -32,7 +32,7 @@ namespace SytaVex
 		private static void Main()
 		{
 			string[] commandLineArgs = Environment.GetCommandLineArgs();
-			if (commandLineArgs.Length <= 1 || !(commandLineArgs[1] != "connect") || !(commandLineArgs[1] != "eject") || !(commandLineArgs[1] != "list") || !(commandLineArgs[1] != "/AUTORUN"))
+			if (commandLineArgs.Length <= 1 || !(commandLineArgs[1] != "connect") || !(commandLineArgs[1] != "eject") || !(commandLineArgs[1] != "list") || !(commandLineArgs[1] != "properties") || !(commandLineArgs[1] != "/AUTORUN"))
 			{
 				if (!Program.mutex.WaitOne(TimeSpan.FromSeconds(0.1), false))
 				{
@@ -87,7 +87,7 @@ namespace SytaVex
 			}
 			finally
 			{
-				Program.ListenForArguments(null);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(Program.ListenForArguments));
 			}
 		}
 
@@ -122,6 +122,7 @@ namespace SytaVex
 		private static void CallOnArgumentsReceived(object state)
 		{
 			string[] arguments = (string[])state;
+			while (Program.app == null || !Program.app.IsHandleCreated) Thread.Sleep(100); // the first start is still making its window
 			if (arguments.Length == 2 && arguments[1] == null)
 			{
 				Program.app.Invoke(new MethodInvoker(delegate

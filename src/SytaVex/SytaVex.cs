@@ -90,7 +90,7 @@ namespace SytaVex
             var browserSettings = new CefSharp.BrowserSettings();
             _settings = new Bridge.Settings();
             
-            browserSettings.WebSecurityDisabled = true;
+            browserSettings.WebSecurityDisabled = false;
 			browserSettings.PluginsDisabled = true;
 			browserSettings.FileAccessFromFileUrlsAllowed = true;
 			browserSettings.JavaScriptDisabled = false;
@@ -154,7 +154,6 @@ namespace SytaVex
             content.Controls.Add(web_view);
             
             FormClosing += SytaVex_FormClosing;
-            Load += SytaVex_Load;
             
             var contextMenu = new ContextMenu();
             contextMenu.MenuItems.Add("Quit "+appName, new EventHandler(OnExit));
@@ -485,7 +484,7 @@ namespace SytaVex
 
         public void ListDrives(string driveId)
         {
-            string command = "App.EjectDrive(" + JsonConvert.SerializeObject(driveId ?? "") + ");";
+            string command = "App.ListDrives(" + JsonConvert.SerializeObject(driveId ?? "") + ");";
             web_view.ExecuteScript(command);
         }
 
