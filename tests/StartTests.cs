@@ -52,7 +52,7 @@ namespace Tests
             Assert.EndsWith("\\ui\\index.html", Ui.Get<WebView>(app, "web_view").Address);
             Assert.Equal(new[] { "file", "growl", "keychain", "loginitem", "settings", "sytavex", "updater" },
                 CEF.JsObjects.Keys.OrderBy(k => k, System.StringComparer.Ordinal).ToArray());
-            Assert.Equal("app=SytaVex version=3.0.0 build 3008 appcast=http://updates.example/appcast.dev.xml automatic=-1 initialized=1 checks=0", Ui.Sparkle());
+            Assert.Equal("app=SytaVex version=3.0.0 build 3008 appcast=https://updates.example/appcast.dev.xml automatic=-1 initialized=1 checks=0", Ui.Sparkle());
         });
     }
 }

@@ -97,6 +97,11 @@ namespace Tests
 
             ClickTray(app);
             Ui.WaitFor(() => app.Visible, "the window");
+            var logoff = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            Ui.On(app, () => Ui.Call(app, "Lordetra_FormClosing", app, logoff));
+            Assert.False(logoff.Cancel);
+            Assert.False(CEF.IsInitialized);
+            CEF.Initialize(new CefSharp.Settings());
             Ui.On(app, () => Ui.Get<NotifyIcon>(app, "notifyIcon").ContextMenu.MenuItems[0].PerformClick());
             Ui.WaitFor(() => app.IsDisposed, "the program to end");
             Assert.False(CEF.IsInitialized);

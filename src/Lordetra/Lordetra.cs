@@ -92,7 +92,7 @@ namespace Lordetra
 
             var browserSettings = new CefSharp.BrowserSettings()
             {
-                WebSecurityDisabled = true,
+                WebSecurityDisabled = false,
                 PluginsDisabled = false,
                 FileAccessFromFileUrlsAllowed = true,
                 JavaScriptDisabled = false,
@@ -103,7 +103,7 @@ namespace Lordetra
             _settings = new Bridge.Settings();
 
             WinSparkle.win_sparkle_set_app_details("SytaVex", "SytaVex", "3.0.0 build 3008");
-            WinSparkle.win_sparkle_set_appcast_url("http://updates.example/appcast.dev.xml");
+            WinSparkle.win_sparkle_set_appcast_url("https://updates.example/appcast.dev.xml");
             WinSparkle.win_sparkle_init();
 
             string exeLocation = System.Environment.GetCommandLineArgs()[0];
@@ -124,7 +124,6 @@ namespace Lordetra
             content.Controls.Add(web_view);
             
             this.FormClosing += Lordetra_FormClosing;
-            this.Load += Lordetra_Load;
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 
             ContextMenu trayMenu = new ContextMenu();
@@ -163,7 +162,7 @@ namespace Lordetra
             _settings.setString(sizeJson, "size");
             _settings.setString(windowState, "windowState");
 
-            if (shouldActuallyQuit) {
+            if (shouldActuallyQuit || e.CloseReason == CloseReason.WindowsShutDown) {
                 CEF.Shutdown();
             }
             else
