@@ -24,6 +24,7 @@ namespace Tests
         [Fact]
         public void S7_a_drive_runs_its_driver_relays_its_lines_and_ejects() => Child.Run(() =>
         {
+            Environment.SetEnvironmentVariable("PYTHONPATH", "elsewhere"); // the user's own Python path
             StartTests.StartSytaVex();
             var sytavex = Ui.Js<Bridge.SytaVex>("sytavex");
             FromPage(() => sytavex.startDrive("d1", Drive, ""));

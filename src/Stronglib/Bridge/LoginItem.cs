@@ -19,6 +19,7 @@ namespace Stronglib.Bridge
 
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             string value = (string)rk.GetValue(_name);
+            rk.Close();
             if (value == autoRunString()) {
                 return true;
             }
@@ -47,6 +48,7 @@ namespace Stronglib.Bridge
             else {
                 registryKey.DeleteValue(_name, false);
             }
+            registryKey.Close();
         }
 
         private string autoRunString() {

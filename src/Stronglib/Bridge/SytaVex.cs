@@ -109,7 +109,7 @@ namespace Stronglib.Bridge
             info.RedirectStandardOutput = true;
             info.WindowStyle = ProcessWindowStyle.Hidden;
 
-            info.EnvironmentVariables.Add("PYTHONPATH", pythonPath);
+            info.EnvironmentVariables["PYTHONPATH"] = pythonPath;
             info.WorkingDirectory = _pythonHomePath;
 
             if (!driveConfig.ContainsKey("mountpoint"))
@@ -183,11 +183,11 @@ namespace Stronglib.Bridge
             p.EnableRaisingEvents = true;
             p.StartInfo = info;
             p.Start();
+            _processes.Add(p, driveId);
+            _drives.Add(driveId, p);
             p.BeginErrorReadLine();
             p.BeginOutputReadLine();
             
-            _processes.Add(p, driveId);
-            _drives.Add(driveId, p);
             _driveLetters[driveId] = mountPointCheck.Substring(0, 1);
             if (_form != null) _form.markActive();
 
@@ -263,7 +263,7 @@ namespace Stronglib.Bridge
         }
 
         public void ejectAllDrives() {
-            foreach(Process drive in _drives.Values)
+            foreach(Process drive in new List<Process>(_drives.Values))
             {
                 drive.Kill();
             }
