@@ -32,7 +32,7 @@ namespace SytaVex
 		private static void Main()
 		{
 			string[] commandLineArgs = Environment.GetCommandLineArgs();
-			if (commandLineArgs.Length <= 1 || !(commandLineArgs[1] != "connect") || !(commandLineArgs[1] != "eject") || !(commandLineArgs[1] != "list") || !(commandLineArgs[1] != "properties") || !(commandLineArgs[1] != "/AUTORUN"))
+			if (commandLineArgs.Length <= 1 || commandLineArgs[1] == "connect" || commandLineArgs[1] == "eject" || commandLineArgs[1] == "list" || commandLineArgs[1] == "properties" || commandLineArgs[1] == "/AUTORUN")
 			{
 				if (!Program.mutex.WaitOne(TimeSpan.FromSeconds(0.1), false))
 				{
@@ -54,9 +54,8 @@ namespace SytaVex
 			}
 			else
 			{
-				Program.AttachConsole(-1);
-				string value = "\r\n=== General Commands\r\nconnect <drivename>        # Connect drive by name\r\neject <drivename>          # Eject drive by name";
-				Console.WriteLine(value);
+				Program.AttachConsole(ATTACH_PARENT_PROCESS);
+				Console.WriteLine("\r\n=== General Commands\r\nconnect <drivename>        # Connect drive by name\r\neject <drivename>          # Eject drive by name");
 				Program.FreeConsole();
 				Environment.Exit(0);
 			}
@@ -100,11 +99,9 @@ namespace SytaVex
 					using (StreamWriter streamWriter = new StreamWriter(namedPipeClientStream))
 					{
 						namedPipeClientStream.Connect(200);
-						string[] array = arguments;
-						for (int i = 0; i < array.Length; i++)
+						foreach (string argument in arguments)
 						{
-							string value = array[i];
-							streamWriter.WriteLine(value);
+							streamWriter.WriteLine(argument);
 						}
 					}
 				}
@@ -146,9 +143,8 @@ namespace SytaVex
 					Program.app.Invoke(new MethodInvoker(delegate
 					{
 						Console.WriteLine("List sessions");
-						Program.AttachConsole(-1);
-						string value = "list";
-						Console.WriteLine(value);
+						Program.AttachConsole(ATTACH_PARENT_PROCESS);
+						Console.WriteLine("list");
 						Program.FreeConsole();
 					}));
 				}

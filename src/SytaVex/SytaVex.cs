@@ -30,13 +30,13 @@ namespace SytaVex
         private bool shouldActuallyQuit = false;
         private bool shutdown = false;
         private PropertiesDialog propertiesDialog;
-        private System.Timers.Timer aTimer;
+        private System.Timers.Timer commandLineTimer;
         private static SytaVex _app;
 		private static OAuth2 _oauth;
 		private static LoginItem _loginItem;
 
         private bool sytavex_active = false;
-        private const int SnapDist = 2000;
+        private const int BalloonTipTimeout = 2000;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Panel content;
@@ -101,7 +101,6 @@ namespace SytaVex
 
             WinSparkle.win_sparkle_set_app_details("SytaVex", "SytaVex", "5.4.6");
 
-            _settings = new Bridge.Settings();
             if (appName == "SytaVex")
             {
                 if (_settings.getString("ReleaseChannel")=="beta")
@@ -207,13 +206,13 @@ namespace SytaVex
             notifyTimer.Start();
 
             // check for command line requests
-			aTimer = new System.Timers.Timer(2000);             // Create a timer with a given ms interval.
+			commandLineTimer = new System.Timers.Timer(2000);             // Create a timer with a given ms interval.
             // Hook up the Elapsed event for the timer.
-            aTimer.Elapsed += processCommandLineArguments;
-            aTimer.Enabled = true;
-            aTimer.AutoReset = false;
+            commandLineTimer.Elapsed += processCommandLineArguments;
+            commandLineTimer.Enabled = true;
+            commandLineTimer.AutoReset = false;
             _app = this;
-            aTimer.Start();
+            commandLineTimer.Start();
 
 			this.Show();
 
@@ -335,7 +334,7 @@ namespace SytaVex
             {
                 notifyIcon.BalloonTipTitle = title;
                 notifyIcon.BalloonTipText = message;
-                notifyIcon.ShowBalloonTip(SnapDist);
+                notifyIcon.ShowBalloonTip(BalloonTipTimeout);
             });
         }
 
@@ -417,7 +416,7 @@ namespace SytaVex
 
             if (_settings.getBool("showHelpBalloon") == false)
             {
-                notifyIcon.ShowBalloonTip(SnapDist, "SytaVex",
+                notifyIcon.ShowBalloonTip(BalloonTipTimeout, "SytaVex",
                     "Click here whenever you need to access the SytaVex manager. Right click if you need to fully close SytaVex.",
                     ToolTipIcon.Info);
                 _settings.setBool(true,"showHelpBalloon");
@@ -455,7 +454,7 @@ namespace SytaVex
 
         // needs to be called on a thread/window handle
         public void NotifyUserAppAlreadyRunning() {
-            notifyIcon.ShowBalloonTip(SnapDist, "SytaVex",
+            notifyIcon.ShowBalloonTip(BalloonTipTimeout, "SytaVex",
                  "SytaVex was already running and is accessible by clicking this icon in the system tray. To disconnect all drives and fully quit, right click this icon.",
                  ToolTipIcon.Info);   
         }
