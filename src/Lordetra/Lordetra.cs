@@ -107,9 +107,9 @@ namespace Lordetra
             WinSparkle.win_sparkle_init();
 
             string exeLocation = System.Environment.GetCommandLineArgs()[0];
-            string DirPath = System.IO.Path.GetDirectoryName(exeLocation);
-            DirPath += "\\ui\\index.html";
-            web_view = new WebView(DirPath, browserSettings);
+            string indexPath = System.IO.Path.GetDirectoryName(exeLocation);
+            indexPath += "\\ui\\index.html";
+            web_view = new WebView(indexPath, browserSettings);
             web_view.Dock = DockStyle.Fill;
 
             _sytavex = new Bridge.SytaVex(web_view);

@@ -14,7 +14,6 @@ namespace Lordetra
         private static string appId = "com.sytavex.SytaVex3";
         private static Mutex mutex = new Mutex(false, appId);
         private static Lordetra app;
-        private static MethodInvoker f;
 
         [DllImport("user32.dll")]
         static extern bool SetForegroundWindow(IntPtr hWnd);
@@ -25,8 +24,7 @@ namespace Lordetra
             if (!mutex.WaitOne(TimeSpan.FromSeconds(.1), false))
             {
                 // The app is currently running, focus first instance
-                string[] args = new string[0];
-                PassArgumentsToFirstInstance(args);
+                PassArgumentsToFirstInstance(new string[0]);
                 return;
             }
             else
