@@ -14,7 +14,6 @@ namespace Stronglib.Bridge
         }
 
         public static void writeFile(string data, string filename) {
-            string applicationData = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             string configurationDirectory = supportDirName();
 
             Directory.CreateDirectory(configurationDirectory);
@@ -33,7 +32,6 @@ namespace Stronglib.Bridge
         }
 
         public static string readFile(string filename) {
-            string applicationData = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             string data = "";
             string configurationDirectory = supportDirName();
 

@@ -10,7 +10,6 @@ namespace Stronglib.Bridge {
                 return "";
             }
 
-            UTF8Encoding encoding = new UTF8Encoding();
             byte[] encryptedBytes = Convert.FromBase64String(encryptedPassword);
             byte[] bytes = ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.CurrentUser);
             string password = System.Text.Encoding.UTF8.GetString(bytes);

@@ -95,11 +95,6 @@ namespace Stronglib.Bridge
             }
             string pythonPath = _pythonSitePath + ";" + _pythonSitePath + "\\site.zip;" + _pythonHomePath + "\\lib.zip;" + _pythonSitePath + "\\fs;" + _pythonHomePath + ";";
 
-            var environment = new Dictionary<string, string>(){
-                { "TMP", Path.GetTempPath() },
-                { "PYTHONPATH", pythonPath}
-            };
-
             var info = new ProcessStartInfo();
             info.CreateNoWindow = false;
             info.UseShellExecute = false;
@@ -124,13 +119,8 @@ namespace Stronglib.Bridge
             {
                 mountPoints[d.Name] = true;
             }
-            for(;true;)
+            while (mountPoints.ContainsKey(mountPointCheck))
             {
-                if (mountPoints.ContainsKey(mountPointCheck) == false)
-                {
-                    break;
-                }
-
                 mountPointCheck = ((char)(mountPointCheck[0] - 1)) + ":\\";
             }
 
@@ -310,7 +300,7 @@ namespace Stronglib.Bridge
 
         public string privateKeyData()
         {
-            string data = (string)_privateKeyData.Clone();
+            string data = _privateKeyData;
             _privateKeyData = "";
             return data;
         }
