@@ -7,7 +7,7 @@ namespace Stronglib
     public class PromptDialog : MetroForm
     {
         private System.ComponentModel.IContainer components;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button connectButton;
         public System.Windows.Forms.Label message;
         public System.Windows.Forms.TextBox input;
 
@@ -26,20 +26,20 @@ namespace Stronglib
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PromptDialog));
-            this.button1 = new System.Windows.Forms.Button();
+            this.connectButton = new System.Windows.Forms.Button();
             this.input = new System.Windows.Forms.TextBox();
             this.message = new System.Windows.Forms.Label();
             this.SuspendLayout();
 
-            // button1
-            this.button1.DialogResult = System.Windows.Forms.DialogResult.OK;
-            this.button1.Font = new System.Drawing.Font("Segoe UI", 12F);
-            this.button1.Location = new System.Drawing.Point(397, 102);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(89, 33);
-            this.button1.TabIndex = 5;
-            this.button1.Text = "Connect";
-            this.button1.UseVisualStyleBackColor = true;
+            // connectButton
+            this.connectButton.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.connectButton.Font = new System.Drawing.Font("Segoe UI", 12F);
+            this.connectButton.Location = new System.Drawing.Point(397, 102);
+            this.connectButton.Name = "connectButton";
+            this.connectButton.Size = new System.Drawing.Size(89, 33);
+            this.connectButton.TabIndex = 5;
+            this.connectButton.Text = "Connect";
+            this.connectButton.UseVisualStyleBackColor = true;
             // input
             this.input.Font = new System.Drawing.Font("Segoe UI", 12F);
             this.input.Location = new System.Drawing.Point(12, 67);
@@ -60,12 +60,12 @@ namespace Stronglib
             // 
             // PromptDialog
             //
-            this.AcceptButton = this.button1;
+            this.AcceptButton = this.connectButton;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.AutoValidate = System.Windows.Forms.AutoValidate.EnableAllowFocusChange;
             this.ClientSize = new System.Drawing.Size(505, 160);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.connectButton);
             this.Controls.Add(this.input);
             this.Controls.Add(this.message);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));

@@ -22,8 +22,8 @@ namespace SytaVex
         /// <summary>
         /// The web view is used to reach its host form for resizing and close control.
         /// </summary>
-        public OAuth2 (WebView p){
-            parentWebView = p;
+        public OAuth2 (WebView webView){
+            parentWebView = webView;
         }
         
         public void startGDriveAuth(){
@@ -201,13 +201,13 @@ namespace SytaVex
         public void modifyUIHeight(int height)
         {
             // The cast throws if the view is hosted on a form that is not SytaVex.
-            SytaVex exdform = (SytaVex)parentWebView.FindForm();
+            SytaVex form = (SytaVex)parentWebView.FindForm();
             MethodInvoker resize = delegate {
-                    exdform.Top = exdform.Top + exdform.Height - height;
-                    exdform.Height = height;
+                    form.Top = form.Top + form.Height - height;
+                    form.Height = height;
                 };
-            if (exdform.InvokeRequired)
-                exdform.Invoke(resize);
+            if (form.InvokeRequired)
+                form.Invoke(resize);
             else
                 resize();
         }
@@ -216,10 +216,10 @@ namespace SytaVex
         /// The flag is stored unchanged in activeSubview on the main form, without marshalling to
         /// the UI thread.
         /// </summary>
-        public void preventUIClose(Boolean shouldClose)
+        public void preventUIClose(Boolean preventClose)
         {
-            SytaVex exdform = (SytaVex)parentWebView.FindForm();
-            exdform.activeSubview = shouldClose;
+            SytaVex form = (SytaVex)parentWebView.FindForm();
+            form.activeSubview = preventClose;
         
         }
     }
